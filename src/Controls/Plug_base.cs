@@ -1,0 +1,33 @@
+using System.Windows;
+using System.Windows.Controls;
+using Engine.Common;
+using Engine.Hosting;
+using Elsavex.Helpers;
+using SynthEdit.SynthEditor;
+
+namespace Elsavex.Controls {
+    /// <summary>
+    /// Contract for a module connection point; connection acceptance and pointer proximity are left
+    /// to each implementer.
+    /// </summary>
+    public interface Plug_base {
+        double Emphasized { get; set; }
+        int ModuleId { get; }
+        Point ConnectionPoint { get; set; }
+        bool isUiPlug();
+        void AddConnector( Connector c );
+        bool canAcceptConnection();
+        /// <summary>
+        /// Point p is tested against the hole for hit detection.
+        /// </summary>
+        bool MouseNearHole( Point p );
+        void emphasizeLines();
+
+    }
+
+
+
+
+
+
+}
