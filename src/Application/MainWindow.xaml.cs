@@ -1,4 +1,5 @@
 using Elsavex.Controls;
+using Elsavex.Helpers;
 using Microsoft.Win32;
 using SynthEdit_CS_Interface;
 using SynthEditCli;

@@ -1,9 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Engine.Common;
-using Engine.Hosting;
 using Elsavex.Helpers;
-using SynthEdit.SynthEditor;
 
 namespace Elsavex.Controls {
     /// <summary>
