@@ -163,6 +163,7 @@ namespace SynthEditCli
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is System.Xml.XmlException)
             {
+                // Left null, and told below like any file that is not a project.
             }
             if (loaded?.Name != "document")
             {
