@@ -258,6 +258,7 @@ namespace Elsavex.Application
                             else
                             {
                                 // If the file load crashes, this marker file will still exist next time
+                                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(temp_dir));
                                 using (System.IO.FileStream fs = System.IO.File.OpenWrite(temp_dir))
                                 {
                                     using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
@@ -281,8 +282,7 @@ namespace Elsavex.Application
 
                         // The marker is deleted only after OpenFile returns. A crash inside
                         // OpenFile leaves it on disk for the next start. File.Delete does nothing
-                        // when the marker is already absent, but it can throw if the
-                        // LocalApplicationData\SynthEdit folder does not exist.
+                        // when the marker is already absent; its folder was created before the write.
                         System.IO.File.Delete(temp_dir);
                     }
                 }
@@ -369,11 +369,11 @@ namespace Elsavex.Application
             int minSize = 1000;
 
             System.Windows.Size size = svm.GetBounds();
-            // This pads the content bounds by 1000 and clamps the result to 1000..7000. The
-            // division is done in double, so the snap step cancels out and nothing is rounded.
-            // Example: a width of 2500 becomes 3500, and a width of 6500 is clamped to 7000.
-            size.Width = Math.Max((double)minSize, Math.Min((double)maxSize, (size.Width + 1000.0) / snapSize * snapSize));
-            size.Height = Math.Max((double)minSize, Math.Min((double)maxSize, (size.Height + 1000.0) / snapSize * snapSize));
+            // This pads the content bounds by 1000, rounds down to the snap step and clamps the
+            // result to 1000..7000.
+            // Example: a width of 2500 becomes 3492, and a width of 6500 is clamped to 7000.
+            size.Width = Math.Max((double)minSize, Math.Min((double)maxSize, (int)(size.Width + 1000.0) / snapSize * snapSize));
+            size.Height = Math.Max((double)minSize, Math.Min((double)maxSize, (int)(size.Height + 1000.0) / snapSize * snapSize));
             canvas.Height = size.Height;
             canvas.Width = size.Width;
 
