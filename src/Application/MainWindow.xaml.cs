@@ -107,7 +107,7 @@ namespace Elsavex.Application
             Settings = (ApplicationSettings)(ApplicationSettings.Load());
 
             // recent files list is not saved as a property apparently
-            UpadateRecentFilesMenu();
+            UpdateRecentFilesMenu();
 
             // Setting the top/left of the WPF window does not impact positioning of the win32 window
             // The HwndSource/ hwHost are measured on *scaled* values and so are positioned at 0,0 *until loaded*.
@@ -243,13 +243,13 @@ namespace Elsavex.Application
                         // A marker file guards against a crash loop. It is written before the load
                         // and deleted after it, so if it still exists at startup, the previous
                         // load of the newest recent file never finished.
-                        string temp_dir = System.IO.Path.Combine(
+                        string marker_file = System.IO.Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                             @"SynthEdit\crashed-on-load.txt");
 
                         try
                         {
-                            if (System.IO.File.Exists(temp_dir))
+                            if (System.IO.File.Exists(marker_file))
                             {
                                 // Then last time the project file load crashed! Give up and don't open file
                                 Settings.recentFiles.RemoveAt(Settings.recentFiles.Count() - 1);
@@ -258,8 +258,8 @@ namespace Elsavex.Application
                             else
                             {
                                 // If the file load crashes, this marker file will still exist next time
-                                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(temp_dir));
-                                using (System.IO.FileStream fs = System.IO.File.OpenWrite(temp_dir))
+                                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(marker_file));
+                                using (System.IO.FileStream fs = System.IO.File.OpenWrite(marker_file))
                                 {
                                     using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs))
                                     {
@@ -283,7 +283,7 @@ namespace Elsavex.Application
                         // The marker is deleted only after OpenFile returns. A crash inside
                         // OpenFile leaves it on disk for the next start. File.Delete does nothing
                         // when the marker is already absent; its folder was created before the write.
-                        System.IO.File.Delete(temp_dir);
+                        System.IO.File.Delete(marker_file);
                     }
                 }
             } // no files specified on command line
@@ -574,14 +574,14 @@ namespace Elsavex.Application
             if (Settings.recentFiles.Count > maxRecentFiles)
                 Settings.recentFiles.RemoveAt(0);
 
-            UpadateRecentFilesMenu();
+            UpdateRecentFilesMenu();
 
             // Flag 3 tells SHAddToRecentDocs that pv is a Unicode path. This also adds the file to
             // the Windows shell's recent documents.
             SHAddToRecentDocs(3, filename);
         }
 
-        private void UpadateRecentFilesMenu()
+        private void UpdateRecentFilesMenu()
         {
             System.Windows.Controls.MenuItem menuRoot = (System.Windows.Controls.MenuItem)this.mainMenu.Items[0];
 
