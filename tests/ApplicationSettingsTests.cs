@@ -16,20 +16,20 @@ namespace Elsavex.Tests
         [Fact]
         public void NoFileOrAnUnreadableOneGivesTheDefaultsTheFirstStartNeeds()
         {
-            var settings = (ApplicationSettings)ApplicationSettings.Load();
+            var settings = ApplicationSettings.Load();
             Assert.NotEqual(typeof(ApplicationSettings).Assembly.GetName().Version.ToString(), settings.ProgramVersion);
             Assert.Empty(settings.recentFiles);
             Assert.True(settings.WindowWidth > 0 && settings.WindowHeight > 0);
 
             Directory.CreateDirectory(ApplicationSettings.Folder);
             File.WriteAllText(Path.Combine(ApplicationSettings.Folder, "settings.xml"), "not xml");
-            Assert.Empty(((ApplicationSettings)ApplicationSettings.Load()).recentFiles);
+            Assert.Empty(ApplicationSettings.Load().recentFiles);
         }
 
         [Fact]
         public void SavedPlacementSnapAndRecentFilesComeBack()
         {
-            var settings = (ApplicationSettings)ApplicationSettings.Load();
+            var settings = ApplicationSettings.Load();
             settings.WindowTop = 40;
             settings.WindowLeft = 50;
             settings.WindowWidth = 1234;
@@ -41,7 +41,7 @@ namespace Elsavex.Tests
             settings.recentFiles.Add("b.se1");
             settings.Save();
 
-            var loaded = (ApplicationSettings)ApplicationSettings.Load();
+            var loaded = ApplicationSettings.Load();
             Assert.Equal(new[] { 40.0, 50, 1234, 567 }, new[] { loaded.WindowTop, loaded.WindowLeft, loaded.WindowWidth, loaded.WindowHeight });
             Assert.Equal(1, loaded.WindowState);
             Assert.False(loaded.SnapEnabled);

@@ -21,13 +21,13 @@ namespace Elsavex.Application
 
         private static string FilePath => Path.Combine(Folder, "settings.xml");
 
-        public static object Load()
+        public static ApplicationSettings Load()
         {
             try
             {
                 using (var file = File.OpenRead(FilePath))
                 {
-                    return new XmlSerializer(typeof(ApplicationSettings)).Deserialize(file);
+                    return (ApplicationSettings)new XmlSerializer(typeof(ApplicationSettings)).Deserialize(file);
                 }
             }
             catch (Exception e) when (e is IOException || e is InvalidOperationException)

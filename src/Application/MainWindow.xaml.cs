@@ -101,10 +101,7 @@ namespace Elsavex.Application
         {
             InitializeComponent();
 
-            Settings = new ApplicationSettings();
-
-            // The fresh instance from the line above is always replaced by the loaded one.
-            Settings = (ApplicationSettings)(ApplicationSettings.Load());
+            Settings = ApplicationSettings.Load();
 
             // recent files list is not saved as a property apparently
             UpdateRecentFilesMenu();
@@ -142,7 +139,7 @@ namespace Elsavex.Application
             // The view model is created here rather than in the constructor. Everything below it
             // depends on it, and so do SnapEnabled's setter and every command handler, so none of
             // them may run before Loaded.
-            applicationViewModel = new ApplicationViewModel((IMainWindow)this);
+            applicationViewModel = new ApplicationViewModel(this);
 
             // A full module rescan runs only when the stored version differs from the running
             // assembly's. On a first run, whatever ProgramVersion loads as decides whether the
@@ -158,9 +155,6 @@ namespace Elsavex.Application
             applicationViewModel.DoDeferredMessageBox += DeferredMessageBox;
             applicationViewModel.DoReplaceModuleEvent += ReplaceModuleDialog;
 
-            // editMenu is taken by position, so the Edit menu must stay at index 2 of mainMenu.
-            var editMenu = (System.Windows.Controls.MenuItem)this.mainMenu.Items[2];
-            
             // This goes through the property setter so the view model and DragCanvas get the saved
             // snap state too. It must come after applicationViewModel is assigned.
             SnapEnabled = Settings.SnapEnabled;
@@ -372,8 +366,8 @@ namespace Elsavex.Application
             // This pads the content bounds by 1000, rounds down to the snap step and clamps the
             // result to 1000..7000.
             // Example: a width of 2500 becomes 3492, and a width of 6500 is clamped to 7000.
-            size.Width = Math.Max((double)minSize, Math.Min((double)maxSize, (int)(size.Width + 1000.0) / snapSize * snapSize));
-            size.Height = Math.Max((double)minSize, Math.Min((double)maxSize, (int)(size.Height + 1000.0) / snapSize * snapSize));
+            size.Width = Math.Max(minSize, Math.Min(maxSize, (int)(size.Width + 1000.0) / snapSize * snapSize));
+            size.Height = Math.Max(minSize, Math.Min(maxSize, (int)(size.Height + 1000.0) / snapSize * snapSize));
             canvas.Height = size.Height;
             canvas.Width = size.Width;
 
@@ -447,8 +441,7 @@ namespace Elsavex.Application
 
         public System.Windows.FrameworkElement CreatePlug(PlugViewModel pvm, int docObHandle, int plugIdx)
         {
-            var p = new Plug(pvm, docObHandle, plugIdx);
-            return p;
+            return new Plug(pvm, docObHandle, plugIdx);
         }
 
         private void MainWindow_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -862,9 +855,9 @@ namespace Elsavex.Application
         {
             System.Windows.Media.Color c1 = (System.Windows.Media.Color)this.FindResource("moduleColor");
             System.Windows.Media.Color c2 = (System.Windows.Media.Color)this.FindResource("moduleFillFadeEnd");
-            int r = (int)(c1.R + c2.R) / 2;
-            int g = (int)(c1.G + c2.G) / 2;
-            int b = (int)(c1.B + c2.B) / 2;
+            int r = (c1.R + c2.R) / 2;
+            int g = (c1.G + c2.G) / 2;
+            int b = (c1.B + c2.B) / 2;
             // Each channel is the average of the two resource colours, packed in R | G<<8 | B<<16
             // order. For example, R 200 and 100 average to 150 in the low byte.
             return (r | (g << 8) | (b << 16));
@@ -921,7 +914,7 @@ namespace Elsavex.Application
                 dlg.Filter = string.Format("{0} (*.{1},*.png)|*.{1};*.png|All Files (*.*)|*.*", info.description, info.extention); // Filter files by extension
             else
                 if (extension == "")
-                    dlg.Filter = string.Format("All Files (*.*)|*.*"); // Filter files by extension
+                    dlg.Filter = "All Files (*.*)|*.*"; // Filter files by extension
                 else
                     dlg.Filter = string.Format("{0} (*.{1})|*.{1}|All Files (*.*)|*.*", info.description, info.extention); // Filter files by extension
 
@@ -990,8 +983,7 @@ namespace Elsavex.Application
             bool? result = dlg.ShowDialog();
             if (result == true)
             {
-                string filename = dlg.FileName;
-                applicationViewModel.Export(filename);
+                applicationViewModel.Export(dlg.FileName);
             }
         }
 
